@@ -57,7 +57,7 @@ namespace OptiCare
 
             ulong ram; ulong rrem; int usage;
             Sys.Memory(out ram, out rrem, out usage);
-            DriveInfo c2 = new DriveInfo(Path.GetPathRoot(Environment.SystemDirectory));
+            DriveInfo c2 = new DriveInfo(Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar));
             var rows = new System.Collections.Generic.List<string[]>
             {
                 new[]{"Ordinateur", Environment.MachineName + "  (" + Environment.UserName + ")"},

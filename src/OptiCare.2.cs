@@ -12,7 +12,7 @@ namespace OptiCare
     static class Theme
     {
         // Palette (mode sombre)
-        public static readonly Color Background = Color.FromArgb(17, 20, 26);
+        public static readonly Color Bg = Color.FromArgb(17, 20, 26);
         public static readonly Color Side    = Color.FromArgb(23, 27, 35);
         public static readonly Color Card    = Color.FromArgb(29, 34, 44);
         public static readonly Color CardHi  = Color.FromArgb(40, 47, 60);
@@ -29,8 +29,8 @@ namespace OptiCare
         /// <summary>
         /// Each call returns a new Font instance, unlike the shared static fonts above.
         /// </summary>
-        public static Font RegularFont(float size) { return new Font("Segoe UI", size); }
-        public static Font SemiboldFont(float size) { return new Font("Segoe UI Semibold", size); }
+        public static Font F(float size) { return new Font("Segoe UI", size); }
+        public static Font FB(float size) { return new Font("Segoe UI Semibold", size); }
 
         /// <summary>
         /// A score of 80 or more is Good, 50 to 79 is Warn, and anything lower, including
@@ -53,7 +53,7 @@ namespace OptiCare
             FlatAppearance.BorderSize = 0;
             BackColor = back;
             ForeColor = Color.White;
-            Font = Theme.SemiboldFont(10f);
+            Font = Theme.FB(10f);
             Cursor = Cursors.Hand;
             Size = new Size(180, 38);
             Margin = new Padding(0, 0, 10, 0);
@@ -150,7 +150,7 @@ namespace OptiCare
         public NavButton(string glyph, string text)
         {
             Glyph = glyph; Text = text; Height = 44; Cursor = Cursors.Hand;
-            Font = Theme.RegularFont(10.5f);
+            Font = Theme.F(10.5f);
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
         }
         protected override void OnMouseEnter(EventArgs e) { hover = true; Invalidate(); base.OnMouseEnter(e); }
@@ -181,17 +181,17 @@ namespace OptiCare
 
         static readonly Color RowSelected = Color.FromArgb(22, 62, 92);   // bleu ardoise, accent visible sans aveugler
 
-        public static Label CreateLabel(string text, float size, bool bold, Color color)
+        public static Label Lbl(string text, float size, bool bold, Color color)
         {
-            return new Label { Text = text, AutoSize = true, Font = bold ? Theme.SemiboldFont(size) : Theme.RegularFont(size), ForeColor = color, BackColor = Color.Transparent };
+            return new Label { Text = text, AutoSize = true, Font = bold ? Theme.FB(size) : Theme.F(size), ForeColor = color, BackColor = Color.Transparent };
         }
 
         // En-tete de page : titre + description
         public static Panel Header(string title, string sub)
         {
-            Panel p = new Panel { Height = 74, BackColor = Theme.Background };
-            Label t = CreateLabel(title, 18f, true, Theme.Text); t.Location = new Point(0, 0);
-            Label s = CreateLabel(sub, 10f, false, Theme.Muted); s.Location = new Point(2, 42);
+            Panel p = new Panel { Height = 74, BackColor = Theme.Bg };
+            Label t = Lbl(title, 18f, true, Theme.Text); t.Location = new Point(0, 0);
+            Label s = Lbl(sub, 10f, false, Theme.Muted); s.Location = new Point(2, 42);
             p.Controls.Add(t); p.Controls.Add(s);
             return p;
         }
@@ -199,7 +199,7 @@ namespace OptiCare
         // Barre de boutons
         public static FlowLayoutPanel Toolbar()
         {
-            return new FlowLayoutPanel { Height = 52, WrapContents = false, BackColor = Theme.Background, Padding = new Padding(0, 0, 0, 12) };
+            return new FlowLayoutPanel { Height = 52, WrapContents = false, BackColor = Theme.Bg, Padding = new Padding(0, 0, 0, 12) };
         }
 
         // Bloc de contenu (fond de carte)
@@ -208,7 +208,7 @@ namespace OptiCare
 
         // Layout vertical explicite :
         // tops = empiles du haut, bottoms = empiles du bas, fill = zone centrale.
-        public static void Stack(Control parent, Control fill, Control[] tops, Control[] bottoms)
+        public static void Stack(Control parent, Control fill, Control[] tops, params Control[] bottoms)
         {
             parent.SuspendLayout();
             if (fill != null) { fill.Dock = DockStyle.Fill; parent.Controls.Add(fill); }
@@ -227,7 +227,7 @@ namespace OptiCare
             {
                 View = View.Details, FullRowSelect = true, CheckBoxes = checkBoxes,
                 BorderStyle = BorderStyle.None, BackColor = Theme.Card, ForeColor = Theme.Text,
-                HideSelection = false, OwnerDraw = true, Font = Theme.RegularFont(9.5f)
+                HideSelection = false, OwnerDraw = true, Font = Theme.F(9.5f)
             };
             // cols alternates header text (string) and width (int). An odd length or a wrong type
             // throws here.

@@ -153,7 +153,7 @@ namespace OptiCare
         }
 
         /// <summary>Launches a program or opens a document with its associated app.</summary>
-        public static bool Launch(string file, string args, bool admin)
+        public static bool Launch(string file, string args = null, bool admin = false)
         {
             try
             {
