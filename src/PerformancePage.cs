@@ -158,11 +158,11 @@ namespace OptiCare
             Process[] all = Process.GetProcesses();
             var list = all.Select(p =>
             {
-                long mem = 0; string title = "";
-                // Protected or exiting processes throw on these reads. They stay listed with
-                // memory 0 and an empty title.
-                try { mem = p.WorkingSet64; title = p.MainWindowTitle; } catch { }
-                return new { p.ProcessName, Id = p.Id, mem, title };
+                long mem = 0; string title = "", name = "";
+                // Protected or exiting processes throw on these reads, the name included. They stay
+                // listed with memory 0 and an empty title.
+                try { name = p.ProcessName; mem = p.WorkingSet64; title = p.MainWindowTitle; } catch { }
+                return new { ProcessName = name, Id = p.Id, mem, title };
             }).Where(x => x.Id != 0).OrderByDescending(x => x.mem).Take(40).ToList();
             // Every Process from GetProcesses is disposed, not just the 40 kept. The projection
             // above already copied the values it needs.
