@@ -262,17 +262,18 @@ namespace OptiCare
             if (!Directory.Exists(d)) return false;
 
             string win = Norm(Environment.GetFolderPath(Environment.SpecialFolder.Windows));
-            if (d.StartsWith(win, StringComparison.OrdinalIgnoreCase)) return false; // jamais sous Windows
-            // Appending "\\" to the root requires the folder to be strictly below a root, so a
+            // Mono has no Windows folder and answers "", which every path starts with.
+            if (win.Length > 0 && d.StartsWith(win, StringComparison.OrdinalIgnoreCase)) return false; // jamais sous Windows
+            // Appending the separator to the root requires the folder to be strictly below a root, so a
             // root itself is never accepted.
-            if (!roots.Any(r => d.StartsWith(r + "\\", StringComparison.OrdinalIgnoreCase))) return false;
+            if (!roots.Any(r => d.StartsWith(r + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))) return false;
             if (Generic.Contains(System.IO.Path.GetFileName(d))) return false;
 
             // Jamais le dossier d'un AUTRE logiciel installé (ni un dossier parent,
             // qui les contient tous)
             foreach (string o in otherLocations)
                 if (o.Equals(d, StringComparison.OrdinalIgnoreCase)
-                    || o.StartsWith(d + "\\", StringComparison.OrdinalIgnoreCase)) return false;
+                    || o.StartsWith(d + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return false;
 
             // Junctions and symbolic links are refused so deletion cannot follow them outside the
             // checked tree; unreadable attributes also refuse.
@@ -382,7 +383,7 @@ namespace OptiCare
             // Une racine qui a déjà été retenue l'englobe entièrement : inutile de
             // lister aussi chacun de ses sous-dossiers.
             foreach (string f in folders.Where(f => !folders.Any(o => o != f
-                                                   && f.StartsWith(o + "\\", StringComparison.OrdinalIgnoreCase)))
+                                                   && f.StartsWith(o + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))
                                         .OrderBy(f => f))
                 found.Add(new Leftover { Kind = "Dossier", Path = f, Size = DirSize(f) });
 
@@ -402,15 +403,15 @@ namespace OptiCare
                     {
                         // Shortcuts inside a folder already listed go with that folder and are not
                         // listed separately.
-                        if (found.Any(x => x.Kind == "Dossier" && s.StartsWith(x.Path + "\\", StringComparison.OrdinalIgnoreCase))) continue;
+                        if (found.Any(x => x.Kind == "Dossier" && s.StartsWith(x.Path + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))) continue;
                         string target = StartupEngine.ShortcutTarget(s);
                         if (string.IsNullOrEmpty(target)) continue;
 
                         // A shortcut is ours if it points into the install location, or if its
                         // target no longer exists and the path contains one of our names as a
                         // whole folder.
-                        bool ours = (loc2 != null && target.StartsWith(loc2 + "\\", StringComparison.OrdinalIgnoreCase))
-                                    || (!File.Exists(target) && names.Any(n => target.IndexOf("\\" + n + "\\", StringComparison.OrdinalIgnoreCase) >= 0));
+                        bool ours = (loc2 != null && target.StartsWith(loc2 + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                                    || (!File.Exists(target) && names.Any(n => target.IndexOf(System.IO.Path.DirectorySeparatorChar + n + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) >= 0));
                         if (ours) found.Add(new Leftover { Kind = "Raccourci", Path = s });
                     }
                 }

@@ -18,6 +18,8 @@ namespace OptiCare.Tests
             {
                 var page = Show<RegistryPage>(f, "Registre");
                 Assert.Equal(1, Pump(page.ScanAsync()));
+                // Backups are named to the second: a fix of another test in this second would share the folder.
+                Pump(System.Threading.Tasks.Task.Delay(1100));
                 var before = Directory.GetDirectories(RegEngine.BackupRoot);
                 Assert.Equal(1, Pump(page.FixAsync()));
                 using (var k = Registry.CurrentUser.OpenSubKey(Fonts)) Assert.Null(k.GetValue("Police Disparue (TrueType)"));

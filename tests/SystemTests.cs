@@ -38,7 +38,7 @@ namespace OptiCare.Tests
                 int mem = int.Parse(Stat(d, "Mémoire utilisée").TrimEnd(' ', '%'));
                 Assert.InRange(mem, 1, 99);
                 // 2 KiB of junk, one registry issue, two startup programs: only the issue costs a point.
-                Assert.Equal("Analyse terminée — score " + (mem > 85 ? 87 : mem > 70 ? 94 : 99) + "/100.", Status(f));
+                Assert.Equal((mem > 85 ? 87 : mem > 70 ? 94 : 99).ToString(), All(d).OfType<Ring>().Single().Center);
             }
         }
 
