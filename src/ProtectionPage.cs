@@ -160,7 +160,7 @@ namespace OptiCare
             lv.EndUpdate();
         }
 
-        private async Task RunScan(string mode, string path)
+        internal async Task RunScan(string mode, string path)
         {
             if (busy) return;
             // A scan started before the page was activated would otherwise run with engine still

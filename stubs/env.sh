@@ -22,3 +22,6 @@ export PROGRAMDATA=/usr/share
 export TEMP="$LOCALAPPDATA/Temp" TMP="$LOCALAPPDATA/Temp"
 export WINDIR="$LOCALAPPDATA/Windows"
 mkdir -p "$TEMP" "$WINDIR/Temp"
+newer "$B/mono/System.Management.dll" "$STUBS/wmi.cs" && mcs -nologo -target:library -out:"$B/mono/System.Management.dll" "$STUBS/wmi.cs"
+mkdir -p "$B/Kaspersky"; ln -sf "$STUBS/avp.com" "$B/Kaspersky/avp.com"; ln -sf "$STUBS/winprog" "$B/Kaspersky/avpui.exe"
+export WMI_STANDIN_DATA="${WMI_STANDIN_DATA:-$LOCALAPPDATA/WMI}"
