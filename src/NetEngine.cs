@@ -106,13 +106,18 @@ namespace OptiCare
         public class DnsProvider { public string Name; public string[] V4; public string[] V6; public double Ms = double.MaxValue; }
         public static List<DnsProvider> Providers()
         {
-            return new List<DnsProvider>
+            var l = new List<DnsProvider>
             {
                 new DnsProvider{Name="Cloudflare",V4=new[]{"1.1.1.1","1.0.0.1"},V6=new[]{"2606:4700:4700::1111","2606:4700:4700::1001"}},
                 new DnsProvider{Name="Google",    V4=new[]{"8.8.8.8","8.8.4.4"},  V6=new[]{"2001:4860:4860::8888","2001:4860:4860::8844"}},
                 new DnsProvider{Name="Quad9",     V4=new[]{"9.9.9.9","149.112.112.112"},V6=new[]{"2620:fe::fe","2620:fe::9"}},
                 new DnsProvider{Name="OpenDNS",   V4=new[]{"208.67.222.222","208.67.220.220"},V6=new[]{"2620:119:35::35","2620:119:53::53"}},
             };
+            // OPTICARE_DNS replaces the IPv4 addresses, one ';'-separated group of ','-separated
+            // addresses a provider, in this order.
+            string v = Environment.GetEnvironmentVariable("OPTICARE_DNS");
+            if (v != null) { string[] g = v.Split(';'); for (int i = 0; i < l.Count && i < g.Length; i++) l[i].V4 = g[i].Split(','); }
+            return l;
         }
         static readonly string[] Domains = { "google.fr", "youtube.com", "amazon.fr", "leboncoin.fr", "wikipedia.org", "facebook.com", "orange.fr", "netflix.com", "lemonde.fr", "microsoft.com" };
         static double Query(IPAddress server, string domain)
@@ -287,8 +292,8 @@ namespace OptiCare
 
             // Antivirus qui déchiffre le trafic
             prog.Report("Analyse des connexions chiffrées…");
-            string issuer = CertIssuer("speed.cloudflare.com");
-            // The issuer of the certificate for a fixed public host is compared with the names of
+            string issuer = CertIssuer(new Uri(SpeedTest.Base).Host);
+            // The issuer of the certificate for the speed-test host is compared with the names of
             // antivirus products that re-sign HTTPS traffic.
             if (issuer.IndexOf("Kaspersky", StringComparison.OrdinalIgnoreCase) >= 0 || issuer.IndexOf("Avast", StringComparison.OrdinalIgnoreCase) >= 0 || issuer.IndexOf("ESET", StringComparison.OrdinalIgnoreCase) >= 0 || issuer.IndexOf("Bitdefender", StringComparison.OrdinalIgnoreCase) >= 0)
                 L.Add(new Threat { Level = 1, Kind = "Antivirus", Item = "Analyse du trafic HTTPS", Detail = "Votre antivirus déchiffre les connexions sécurisées (" + issuer + ") : cela peut plafonner les débits au-delà de 1 Gbit/s et ralentir l'affichage des pages. Réglage dans l'antivirus : « Analyse des connexions sécurisées »." });

@@ -17,7 +17,11 @@ namespace OptiCare
     // externe : HttpClient + contenu qui compte les octets envoyés.
     internal static class SpeedTest
     {
-        private const string Base = "https://speed.cloudflare.com";
+        /// <summary>
+        /// The speed-test server; the environment variable OPTICARE_SPEED_URL points it, with the
+        /// latency ping and the certificate check, at another base address.
+        /// </summary>
+        internal static string Base { get { return Environment.GetEnvironmentVariable("OPTICARE_SPEED_URL") ?? "https://speed.cloudflare.com"; } }
         private static HttpClient client;
 
         private static HttpClient Client
@@ -63,7 +67,7 @@ namespace OptiCare
             catch { return new[] { "", "", "" }; }
         }
 
-        // latence via ping ICMP vers 1.1.1.1 ;
+        // latence via ping ICMP vers 1.1.1.1 (ou l'hôte de OPTICARE_SPEED_URL) ;
         // 12 tentatives → latence médiane + gigue + suivi live
         public static async Task<double[]> Latency(IProgress<SpeedProgress> prog, CancellationToken ct)
         {
@@ -73,7 +77,7 @@ namespace OptiCare
                 {
                     try
                     {
-                        var r = await ping.SendPingAsync("1.1.1.1", 2000);
+                        var r = await ping.SendPingAsync(Environment.GetEnvironmentVariable("OPTICARE_SPEED_URL") != null ? new Uri(Base).Host : "1.1.1.1", 2000);
                         if (r.Status == IPStatus.Success) vals.Add(r.RoundtripTime);
                     }
                     catch { }

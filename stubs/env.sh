@@ -25,3 +25,10 @@ mkdir -p "$TEMP" "$WINDIR/Temp"
 newer "$B/mono/System.Management.dll" "$STUBS/wmi.cs" && mcs -nologo -target:library -out:"$B/mono/System.Management.dll" "$STUBS/wmi.cs"
 mkdir -p "$B/Kaspersky"; ln -sf "$STUBS/avp.com" "$B/Kaspersky/avp.com"; ln -sf "$STUBS/winprog" "$B/Kaspersky/avpui.exe"
 export WMI_STANDIN_DATA="${WMI_STANDIN_DATA:-$LOCALAPPDATA/WMI}"
+newer "$B/bin/netstandin.exe" "$STUBS/netstandin.cs" && mcs -nologo -out:"$B/bin/netstandin.exe" "$STUBS/netstandin.cs"
+# Starts the speed-test server and the DNS resolver on loopback and points the program's settings at
+# them (the DNS stand-in listens on port 53, which needs root).
+standins() {
+  mono "$B/bin/netstandin.exe" 127.0.0.1:8787 127.0.0.2 127.0.0.3 127.0.0.4 127.0.0.5 "$@" &
+  export OPTICARE_SPEED_URL=http://127.0.0.1:8787 OPTICARE_DNS="127.0.0.2;127.0.0.3;127.0.0.4;127.0.0.5"
+}
