@@ -93,6 +93,22 @@ namespace OptiCare.Tests
             using (var k = Registry.CurrentUser.CreateSubKey(key)) k.SetValue(name, value);
             return new Undo(() => { using (var k = Registry.CurrentUser.OpenSubKey(key, true)) k?.DeleteValue(name, false); });
         }
+        /// <summary>A date as the licence stores it: the day count XOR its mask, and its check value.</summary>
+        public static string LicDate(DateTime d)
+        {
+            int n = (int)(d.Date - Licences.LicenceData.Epoch).TotalDays;
+            return Convert.ToString(n ^ 0x5A3C, 16) + "." + Convert.ToString((n * 7 + 3) % 97, 16);
+        }
+
+        /// <summary>The licence's two stores, registry and file, of the test's own.</summary>
+        public static IDisposable LicenceStores(out string regKey, out string file)
+        {
+            string data = Dir();
+            regKey = @"Software\OptiCareTest\" + Guid.NewGuid().ToString("N");
+            file = Path.Combine(data, "OptiCare", "licence.dat");
+            var a = Env("OPTICARE_LIC_REG", regKey); var b = Env("XDG_DATA_HOME", data);
+            return new Undo(() => { a.Dispose(); b.Dispose(); Licence.Status(true); });
+        }
         sealed class Undo : IDisposable { readonly Action a; public Undo(Action a) { this.a = a; } public void Dispose() { a(); } }
     }
 }

@@ -28,6 +28,22 @@ namespace OptiCare.Tests
         }
 
         [Fact]
+        public void ASecondClickStopsTheRunningTest()
+        {
+            using (var f = Start())
+            {
+                var page = Show<InternetPage>(f, "Internet");
+                int before = SpeedTest.History().Count;
+                var first = page.StartTest();
+                Pump(System.Threading.Tasks.Task.Delay(1500));
+                Pump(page.StartTest());
+                Pump(first);
+                Assert.Equal("Test de débit interrompu.", Status(f));
+                Assert.Equal(before, SpeedTest.History().Count);
+            }
+        }
+
+        [Fact]
         public void AnalysisComparesTheDnsServersAndTurnsTheProxyOff()
         {
             const string settings = @"Software\Microsoft\Windows\CurrentVersion\Internet Settings";

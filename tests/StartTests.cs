@@ -56,14 +56,10 @@ namespace OptiCare.Tests
         [Fact]
         public void AnEndedTrialShowsTheBlockingDialog()
         {
-            string data = Dir();
-            using (Env("OPTICARE_LIC_REG", @"Software\OptiCareTest\" + Guid.NewGuid().ToString("N")))
-            using (Env("XDG_DATA_HOME", data))
+            using (LicenceStores(out string reg, out _))
             {
                 Licence.Status(true);
-                int n = (int)(DateTime.Today.AddDays(-40) - Licences.LicenceData.Epoch).TotalDays;
-                string enc = Convert.ToString(n ^ 0x5A3C, 16) + "." + Convert.ToString((n * 7 + 3) % 97, 16);
-                using (var k = Registry.CurrentUser.CreateSubKey(Environment.GetEnvironmentVariable("OPTICARE_LIC_REG"))) k.SetValue("Debut", enc);
+                using (var k = Registry.CurrentUser.CreateSubKey(reg)) k.SetValue("Debut", LicDate(DateTime.Today.AddDays(-40)));
                 Assert.True(Licence.Status(true).Blocked);
 
                 string shown = null;
