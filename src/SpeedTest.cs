@@ -72,12 +72,13 @@ namespace OptiCare
         public static async Task<double[]> Latency(IProgress<SpeedProgress> prog, CancellationToken ct)
         {
             var vals = new List<double>();
+            string host = Environment.GetEnvironmentVariable("OPTICARE_SPEED_URL") != null ? new Uri(Base).Host : "1.1.1.1";
             using (var ping = new Ping())
                 for (int i = 0; i < 12 && !ct.IsCancellationRequested; i++)
                 {
                     try
                     {
-                        var r = await ping.SendPingAsync(Environment.GetEnvironmentVariable("OPTICARE_SPEED_URL") != null ? new Uri(Base).Host : "1.1.1.1", 2000);
+                        var r = await ping.SendPingAsync(host, 2000);
                         if (r.Status == IPStatus.Success) vals.Add(r.RoundtripTime);
                     }
                     catch { }

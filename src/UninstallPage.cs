@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -69,16 +68,20 @@ class UninstallPage : Page
         if (!Ui.Confirm(this, $"Désinstaller « {app.Name} » ?")) return;
         var p = UninstallEngine.Run(app);
         if (p == null) { M.SetStatus($"Le désinstalleur de « {app.Name} » n'a pas pu être lancé."); return; }
-        busy = true;
-        bUninstall.Enabled = bRemove.Enabled = false;
+        SetBusy(true);
         M.SetStatus($"Désinstallation de « {app.Name} » en cours…");
         await Task.Run(() => { using (p) p.WaitForExit(); });
-        busy = false;
-        bUninstall.Enabled = bRemove.Enabled = true;
+        SetBusy(false);
         Reload();
         if (UninstallEngine.StillInstalled(app)) { M.SetStatus($"« {app.Name} » est toujours installé."); return; }
         M.SetStatus($"« {app.Name} » a été désinstallé. Recherche des restes…");
         await ShowLeftovers(app, false);
+    }
+
+    void SetBusy(bool b)
+    {
+        busy = b;
+        bUninstall.Enabled = bRemove.Enabled = !b;
     }
 
     async Task ShowLeftovers(InstalledApp app, bool includeUninstallKey)
@@ -97,14 +100,12 @@ class UninstallPage : Page
     {
         var items = lvLeft.CheckedItems.Cast<ListViewItem>().ToList();
         if (busy || items.Count == 0 || !Ui.Confirm(this, $"Supprimer {items.Count} élément(s) ? Les clés de registre sont sauvegardées avant suppression.")) return;
-        busy = true;
-        bUninstall.Enabled = bRemove.Enabled = false;
+        SetBusy(true);
         int failed = 0;
         int done = await Task.Run(() => UninstallEngine.Remove(items.Select(x => (Leftover)x.Tag!).ToList(), out failed));
         // Rows stay listed when something failed, so the user can see and retry them.
         if (failed == 0) foreach (var it in items) lvLeft.Items.Remove(it);
-        busy = false;
-        bUninstall.Enabled = bRemove.Enabled = true;
+        SetBusy(false);
         Reload();
         M.SetStatus($"{done} élément(s) supprimé(s)" + (failed > 0 ? $", {failed} échec(s)." : "."));
     }
