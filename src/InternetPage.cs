@@ -176,12 +176,14 @@ namespace OptiCare
             long used = 0;
 
             var res = new SpeedResult { Date = DateTime.Now };
+            // The phase whose samples are still shown; it moves on as soon as a phase returns.
+            string phase = "ping";
             var prog = new Progress<SpeedProgress>(pr =>
             {
                 // Progress callbacks are posted to the UI thread and can arrive after cancellation
-                // or after the test finished; dropping them keeps a late sample from overwriting
-                // the reset gauge or the final values.
-                if (ct.IsCancellationRequested || !running) return;
+                // or after their phase ended; dropping them keeps a late sample from overwriting
+                // the reset gauge or that phase's final value.
+                if (ct.IsCancellationRequested || !running || pr.Phase != phase) return;
                 // Any phase other than "ping" or "down" is treated as upload, so a new phase name
                 // would land in the upload tile.
                 if (pr.Phase == "ping")
@@ -225,6 +227,7 @@ namespace OptiCare
                 // Latence
                 gauge.Phase = "Latence…"; gauge.ArcColor = Theme.Good;
                 double[] lat = await SpeedTest.Latency(prog, ct);
+                phase = "down";
                 res.Ping = lat[0]; res.Jitter = lat[1];
                 SetVal(2, lat[0].ToString("0") + " ms");
                 SetVal(3, lat[1].ToString("0.0") + " ms");
@@ -237,6 +240,7 @@ namespace OptiCare
                 // The callback adds the bytes of each chunk to the running total, so the data
                 // label covers both download and upload.
                 res.Down = await SpeedTest.Download(prog, ct, n => used += n);
+                phase = "up";
                 // Checked again after the await so a cancel that arrives as the transfer returns
                 // is not recorded as a completed result.
                 ct.ThrowIfCancellationRequested();
@@ -248,6 +252,7 @@ namespace OptiCare
                 gauge.ArcColor = UpColor;
                 gauge.Phase = "↑ Envoi";
                 res.Up = await SpeedTest.Upload(prog, ct, n => used += n);
+                phase = null;
                 ct.ThrowIfCancellationRequested();
                 SetVal(1, NetEngine.Rate(res.Up));
                 lData.Text = Ui.Size(used);

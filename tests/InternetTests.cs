@@ -24,6 +24,9 @@ namespace OptiCare.Tests
                 var hist = All(page).OfType<ListView>().First(l => l.Columns.Count == 7);
                 Assert.Equal(before + 1, hist.Items.Count);
                 Assert.StartsWith("Test de débit : ↓ ", Status(f));
+                // A last sample posted as the download ended must not replace its result in the tile.
+                Pump(System.Threading.Tasks.Task.Delay(500));
+                Assert.Contains(All(page).OfType<Label>(), l => l.Text == NetEngine.Rate(all[0].Down));
             }
         }
 
