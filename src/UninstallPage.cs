@@ -14,6 +14,7 @@ class UninstallPage : Page
     ListView lv, lvLeft;
     FlatBtn bUninstall, bRefresh, bRemove;
     Label lLeft;
+    string leftOf = "";
     bool busy;
 
     public UninstallPage(MainForm m) : base(m)
@@ -92,9 +93,12 @@ class UninstallPage : Page
         foreach (var x in left)
             lvLeft.Items.Add(new ListViewItem(new[] { x.Kind, x.Path, x.Size > 0 ? Ui.Size(x.Size) : "" }) { Tag = x, Checked = true });
         lvLeft.EndUpdate();
-        lLeft.Text = $"Restes de « {app.Name} » : {left.Count} élément(s)";
+        leftOf = app.Name;
+        CountLeft();
         M.SetStatus(left.Count == 0 ? $"Aucun reste de « {app.Name} »." : $"{left.Count} reste(s) de « {app.Name} » trouvé(s).");
     }
+
+    void CountLeft() => lLeft.Text = $"Restes de « {leftOf} » : {lvLeft.Items.Count} élément(s)";
 
     public async Task RemoveAsync()
     {
@@ -105,6 +109,7 @@ class UninstallPage : Page
         int done = await Task.Run(() => UninstallEngine.Remove(items.Select(x => (Leftover)x.Tag!).ToList(), out failed));
         // Rows stay listed when something failed, so the user can see and retry them.
         if (failed == 0) foreach (var it in items) lvLeft.Items.Remove(it);
+        CountLeft();
         SetBusy(false);
         Reload();
         M.SetStatus($"{done} élément(s) supprimé(s)" + (failed > 0 ? $", {failed} échec(s)." : "."));

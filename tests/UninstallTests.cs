@@ -47,6 +47,7 @@ namespace OptiCare.Tests
                 Assert.False(Directory.Exists(data));
                 Assert.Null(Registry.CurrentUser.OpenSubKey(@"Software\" + name));
                 Assert.StartsWith("2 élément(s) supprimé(s).", Status(f));
+                Assert.Contains(All(page).OfType<Label>(), l => l.Text == $"Restes de « {name} » : 0 élément(s)");
             }
         }
     }
