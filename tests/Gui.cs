@@ -63,7 +63,7 @@ namespace OptiCare.Tests
                     foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
                         if (f.GetType().Name == "MessageBoxForm")
                         {
-                            Texts.Add(string.Join("\n", All(f).Select(c => c.Text).Where(t => t.Length > 0)) + "\n" + f.Text);
+                            Texts.Add((string)f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(f));
                             f.DialogResult = r;
                         }
                 };

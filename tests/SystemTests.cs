@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using Xunit;
 using static OptiCare.Tests.Gui;
 
@@ -39,6 +40,45 @@ namespace OptiCare.Tests
                 Assert.InRange(mem, 1, 99);
                 // 2 KiB of junk, one registry issue, two startup programs: only the issue costs a point.
                 Assert.Equal((mem > 85 ? 87 : mem > 70 ? 94 : 99).ToString(), All(d).OfType<Ring>().Single().Center);
+            }
+        }
+
+        [Fact]
+        public void RepairAllDeletesTheJunkAndFixesTheRegistryWithABackup()
+        {
+            string temp = Dir(), junk = Path.Combine(temp, "vieux.log");
+            Old(junk, 2048, 48);
+            using (Env("TEMP", temp))
+            using (HkcuValue(Fonts, "Police Cassée (TrueType)", "police-cassee-opticare.ttf"))
+            using (var f = Start())
+            using (var answers = Answer(DialogResult.Yes))
+            {
+                var d = All(f).OfType<DashboardPage>().Single();
+                Pump(d.Analyse());
+                // Backups are named to the second: a fix of another test in this second would share the folder.
+                Pump(System.Threading.Tasks.Task.Delay(1100));
+                var before = Directory.Exists(RegEngine.BackupRoot) ? Directory.GetDirectories(RegEngine.BackupRoot) : new string[0];
+                Click(Button(d, "Tout réparer"));
+                Until(() => answers.Texts.Any(t => t.Contains("Réparation terminée")));
+                Assert.False(File.Exists(junk));
+                using (var k = Registry.CurrentUser.OpenSubKey(Fonts)) Assert.Null(k.GetValue("Police Cassée (TrueType)"));
+                string backup = Directory.GetDirectories(RegEngine.BackupRoot).Except(before).Single();
+                Assert.NotEmpty(Directory.GetFiles(backup, "*.reg"));
+                Assert.Contains("2.0 Ko libérés sur le disque\n• 1 entrée(s) de registre corrigée(s)", answers.Texts.Last());
+            }
+        }
+
+        [Fact]
+        public void ToolsFlushTheDnsCacheAndShowWhatIpconfigSaid()
+        {
+            using (var f = Start())
+            using (var answers = Answer(DialogResult.OK))
+            {
+                var page = Show<ToolsPage>(f, "Outils");
+                var card = All(page).OfType<Panel>().Single(p => p.Controls.OfType<Label>().Any(l => l.Text == "Vider le cache DNS"));
+                Click(Button(card, "Lancer"));
+                Assert.Contains("ipconfig.exe /flushdns", answers.Texts.Single());
+                Assert.Equal("Cache DNS vidé.", Status(f));
             }
         }
 
