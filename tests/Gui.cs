@@ -72,6 +72,18 @@ namespace OptiCare.Tests
             public void Dispose() { timer.Stop(); timer.Dispose(); }
         }
 
+        /// <summary>
+        /// The registry backup folder that the fix makes. Backups are named to the second, so the fix
+        /// waits for the next one: a fix of another test in this second would share the folder.
+        /// </summary>
+        public static string NewBackup(Action fix)
+        {
+            Pump(Task.Delay(1100));
+            var before = Directory.Exists(RegEngine.BackupRoot) ? Directory.GetDirectories(RegEngine.BackupRoot) : new string[0];
+            fix();
+            return Directory.GetDirectories(RegEngine.BackupRoot).Except(before).Single();
+        }
+
         /// <summary>A folder of the test's own, deleted at the end.</summary>
         public static string Dir() { string d = Path.Combine(Path.GetTempPath(), "opticare-test-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(d); return d; }
 

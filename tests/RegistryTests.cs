@@ -1,5 +1,3 @@
-using System.IO;
-using System.Linq;
 using Microsoft.Win32;
 using Xunit;
 using static OptiCare.Tests.Gui;
@@ -18,12 +16,8 @@ namespace OptiCare.Tests
             {
                 var page = Show<RegistryPage>(f, "Registre");
                 Assert.Equal(1, Pump(page.ScanAsync()));
-                // Backups are named to the second: a fix of another test in this second would share the folder.
-                Pump(System.Threading.Tasks.Task.Delay(1100));
-                var before = Directory.GetDirectories(RegEngine.BackupRoot);
-                Assert.Equal(1, Pump(page.FixAsync()));
+                string backup = NewBackup(() => Assert.Equal(1, Pump(page.FixAsync())));
                 using (var k = Registry.CurrentUser.OpenSubKey(Fonts)) Assert.Null(k.GetValue("Police Disparue (TrueType)"));
-                string backup = Directory.GetDirectories(RegEngine.BackupRoot).Except(before).Single();
 
                 Assert.Equal(1, RegEngine.Restore(backup, out int failed));
                 Assert.Equal(0, failed);

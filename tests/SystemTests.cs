@@ -14,11 +14,8 @@ namespace OptiCare.Tests
         const string Run = @"Software\Microsoft\Windows\CurrentVersion\Run";
         const string Fonts = @"Software\Microsoft\Windows NT\CurrentVersion\Fonts";
 
-        static string Stat(DashboardPage d, string title)
-        {
-            var card = All(d).OfType<Panel>().First(p => p.Controls.OfType<Label>().Any(l => l.Text == title));
-            return card.Controls.OfType<Label>().ElementAt(1).Text;
-        }
+        static Panel Card(Control root, string title) { return All(root).OfType<Panel>().Single(p => p.Controls.OfType<Label>().Any(l => l.Text == title)); }
+        static string Stat(DashboardPage d, string title) { return Card(d, title).Controls.OfType<Label>().ElementAt(1).Text; }
 
         [Fact]
         public void AnalyseScoresThisMachine()
@@ -55,14 +52,9 @@ namespace OptiCare.Tests
             {
                 var d = All(f).OfType<DashboardPage>().Single();
                 Pump(d.Analyse());
-                // Backups are named to the second: a fix of another test in this second would share the folder.
-                Pump(System.Threading.Tasks.Task.Delay(1100));
-                var before = Directory.Exists(RegEngine.BackupRoot) ? Directory.GetDirectories(RegEngine.BackupRoot) : new string[0];
-                Click(Button(d, "Tout réparer"));
-                Until(() => answers.Texts.Any(t => t.Contains("Réparation terminée")));
+                string backup = NewBackup(() => { Click(Button(d, "Tout réparer")); Until(() => answers.Texts.Any(t => t.Contains("Réparation terminée"))); });
                 Assert.False(File.Exists(junk));
                 using (var k = Registry.CurrentUser.OpenSubKey(Fonts)) Assert.Null(k.GetValue("Police Cassée (TrueType)"));
-                string backup = Directory.GetDirectories(RegEngine.BackupRoot).Except(before).Single();
                 Assert.NotEmpty(Directory.GetFiles(backup, "*.reg"));
                 Assert.Contains("2.0 Ko libérés sur le disque\n• 1 entrée(s) de registre corrigée(s)", answers.Texts.Last());
             }
@@ -75,8 +67,7 @@ namespace OptiCare.Tests
             using (var answers = Answer(DialogResult.OK))
             {
                 var page = Show<ToolsPage>(f, "Outils");
-                var card = All(page).OfType<Panel>().Single(p => p.Controls.OfType<Label>().Any(l => l.Text == "Vider le cache DNS"));
-                Click(Button(card, "Lancer"));
+                Click(Button(Card(page, "Vider le cache DNS"), "Lancer"));
                 Assert.Contains("ipconfig.exe /flushdns", answers.Texts.Single());
                 Assert.Equal("Cache DNS vidé.", Status(f));
             }
