@@ -133,10 +133,11 @@ namespace OptiCare
             psi.RedirectStandardOutput = true; psi.RedirectStandardError = true;
             using (Process p = Process.Start(psi))
             {
-                // Stdout is read fully before stderr; a child that fills its stderr buffer first
-                // can block until the 60 s wait.
+                // Stderr is read in the background while stdout is read here, so a child that
+                // fills its stderr buffer before closing stdout does not block.
+                var err = p.StandardError.ReadToEndAsync();
                 string outp = p.StandardOutput.ReadToEnd();
-                outp += p.StandardError.ReadToEnd();
+                outp += err.Result;
                 // ReadToEnd has already waited for the streams to close, so this wait usually
                 // returns at once.
                 p.WaitForExit(60000);
@@ -149,7 +150,8 @@ namespace OptiCare
             ProcessStartInfo psi = new ProcessStartInfo(file, args);
             psi.UseShellExecute = false; psi.CreateNoWindow = true;
             using (Process p = Process.Start(psi))
-            { p.WaitForExit(60000); return p.ExitCode; }
+            // A program still running after 60 s has no exit code yet: -1 reports it as failed.
+            { return p.WaitForExit(60000) ? p.ExitCode : -1; }
         }
 
         /// <summary>Launches a program or opens a document with its associated app.</summary>

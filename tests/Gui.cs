@@ -93,6 +93,15 @@ namespace OptiCare.Tests
             File.SetLastWriteTime(file, DateTime.Now.AddHours(-hours));
         }
 
+        /// <summary>A shell script under a program's name, first on PATH for the scope.</summary>
+        public static IDisposable OnPath(string name, string script)
+        {
+            string bin = Dir(), file = Path.Combine(bin, name);
+            File.WriteAllText(file, "#!/bin/sh\n" + script);
+            System.Diagnostics.Process.Start("chmod", "+x " + file).WaitForExit();
+            return Env("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
+        }
+
         /// <summary>Sets an environment variable for the scope, and restores it after.</summary>
         public static IDisposable Env(string name, string value)
         {

@@ -122,10 +122,7 @@ namespace OptiCare.Tests
         [Fact]
         public void ProtectionRatesHiddenScriptsAndSplitsQuotedTaskFields()
         {
-            string bin = Dir();
-            File.WriteAllText(Path.Combine(bin, "schtasks.exe"), "#!/bin/sh\necho '\"PC\",\"\\Essai, pub\",\"N/A\",\"Prêt\",\"Interactif\",\"N/A\",\"0\",\"Moi\",\"\"\"C:\\Outils\\pub.exe\"\" /promo\",\"N/A\",\"\",\"Activée\"'\n");
-            Process.Start("chmod", "+x " + Path.Combine(bin, "schtasks.exe")).WaitForExit();
-            using (Env("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH")))
+            using (OnPath("schtasks.exe", "echo '\"PC\",\"\\Essai, pub\",\"N/A\",\"Prêt\",\"Interactif\",\"N/A\",\"0\",\"Moi\",\"\"\"C:\\Outils\\pub.exe\"\" /promo\",\"N/A\",\"\",\"Activée\"'\n"))
             using (HkcuValue(Run, "Maj", "powershell.exe -w hidden -enc SQBFAFgAIAAoAE4AZQB3AC0ATwBiAGoAZQBjAHQAKQA="))
             using (HkcuValue(Run, "Sain", "/usr/bin/true"))
             {

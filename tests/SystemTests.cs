@@ -70,6 +70,11 @@ namespace OptiCare.Tests
                 Click(Button(Card(page, "Vider le cache DNS"), "Lancer"));
                 Assert.Contains("ipconfig.exe /flushdns", answers.Texts.Single());
                 Assert.Equal("Cache DNS vidé.", Status(f));
+
+                // What ipconfig says on its error stream before closing its output is read to the end.
+                using (OnPath("ipconfig.exe", "yes erreur 2>/dev/null | timeout 10 head -c 70000 >&2\necho vidé\n"))
+                    Click(Button(Card(page, "Vider le cache DNS"), "Lancer"));
+                Assert.Equal("vidé\n" + string.Concat(Enumerable.Repeat("erreur\n", 10000)).TrimEnd(), answers.Texts[1]);
             }
         }
 
