@@ -43,9 +43,10 @@ namespace OptiCare {
         static Encoding Oem { get { return Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage); } }
         /// <summary>
         /// Quotes are stripped so a path cannot close the quoted argument and inject extra
-        /// switches.
+        /// switches, and trailing backslashes are doubled so that they do not escape the closing
+        /// quote: D:\ gives "D:\\".
         /// </summary>
-        static string Clean(string s) { return (s ?? "").Replace("\"", ""); }
+        static string Clean(string s) { return Regex.Replace((s ?? "").Replace("\"", ""), @"(\\+)$", "$1$1"); }
         public string Bases = "";
         /// <summary>
         /// mode "rapide" or "complete" selects a preset; any other value scans path alone.
@@ -60,7 +61,7 @@ namespace OptiCare {
             ProcessStartInfo psi = new ProcessStartInfo(Exe, args) { UseShellExecute = false, CreateNoWindow = true,
                 RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Oem };
             Stopwatch sw = Stopwatch.StartNew();
-            using (Process p = Process.Start(psi)) { current = p;
+            using (Process p = Process.Start(psi)) { current = p; p.BeginErrorReadLine();
                 string line;
                 while ((line = p.StandardOutput.ReadLine()) != null) {
                     if (Kaspersky) {
@@ -85,7 +86,7 @@ namespace OptiCare {
                         if (sw.ElapsedMilliseconds > 500) { prog.Report("Analyse Microsoft Defender en cours…"); sw.Restart(); } }
                 }
                 // Output is fully read before waiting, which avoids blocking on a full stdout
-                // pipe; stderr is redirected but never read.
+                // pipe; stderr is drained in the background for the same reason.
                 p.WaitForExit(); current = null;
             }
             summary = Name + " : " + (Kaspersky ? objects.ToString("N0") + " objets analysés, " : "") + found.Count + " menace(s)" + (Bases.Length > 0 ? " — bases du " + Bases : "");

@@ -3,8 +3,9 @@
 # Kaspersky product is registered with WMI. `SCAN <path>... /i0` walks what it names and prints one
 # tab-separated line a file (date, file, "ok" or "detected", threat name); a file that holds the
 # EICAR test string is detected. `/i2` deletes what is detected. /MEMORY, /STARTUP and /FIXDRIVES
-# stand for /dev/shm, ~/.config/autostart and the user's home. stubs/env.sh puts it in
-# stubs/build/Kaspersky, beside which a WMI instance can point.
+# stand for /dev/shm, ~/.config/autostart and the user's home; a backslash in a path reads as a
+# slash, as Windows reads it. stubs/env.sh puts it in stubs/build/Kaspersky, beside which a WMI
+# instance can point.
 [ "$1" = SCAN ] || { echo "Usage: avp.com SCAN <objet> [/i0|/i2]"; exit 1; }
 shift
 eicar='X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*'
@@ -16,7 +17,7 @@ for a in "$@"; do
     /MEMORY) targets+=(/dev/shm) ;;
     /STARTUP) targets+=("$HOME/.config/autostart") ;;
     /FIXDRIVES) targets+=("$HOME") ;;
-    *) targets+=("$a") ;;
+    *) targets+=("${a//\\//}") ;;
   esac
 done
 echo "AV bases release date: $(date -r "$0" '+%Y-%m-%d %H:%M:%S')"

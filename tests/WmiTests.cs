@@ -66,7 +66,8 @@ namespace OptiCare.Tests
                     Until(() => labels.Any(l => l.Text == "Kaspersky Plus"));
                     Assert.Contains(labels, l => l.Text == "Pare-feu Essai");
 
-                    Pump(page.RunScan("dossier", folder));
+                    // The folder named as a drive root is, with its closing backslash (D:\).
+                    Pump(page.RunScan("dossier", folder + @"\"));
                     var lv = All(page).OfType<ListView>().Single();
                     var row = lv.Items.Cast<ListViewItem>().Single();
                     Assert.Equal(eicar, row.SubItems[2].Text);
