@@ -188,9 +188,10 @@ namespace OptiCare
             try
             {
                 ((IProgress<string>)prog).Report("Création d'un point de restauration…");
-                // The restore point is created before any install; if it throws, the catch shows
+                // The restore point is created before any install; if it fails, the catch shows
                 // the error and nothing is installed.
-                await Task.Run(() => DriverEngine.CreateRestorePoint());
+                if (!await Task.Run(() => DriverEngine.CreateRestorePoint()))
+                    throw new Exception("le point de restauration n'a pas pu être créé, aucun pilote n'a été installé.");
                 bool reboot = false;
                 // The out flag cannot be written from inside the lambda into an awaited local, so
                 // reboot is a captured local that the lambda assigns through.

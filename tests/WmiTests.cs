@@ -43,6 +43,17 @@ namespace OptiCare.Tests
                         "Carte réseau Essai|OK|Realtek|10.1|" + new DateTime(2023, 1, 15).ToString("dd/MM/yyyy") + "|NET" }, rows);
                     All(page).OfType<CheckBox>().Single().Checked = false;
                     Assert.Contains(lv.Items.Cast<ListViewItem>(), i => i.Text == "Périphérique générique");
+
+                    // An update found by Windows Update is not installed when its restore point fails.
+                    using (OnPath("powershell.exe", "exit 1\n"))
+                    using (var answers = Answer(DialogResult.Yes))
+                    {
+                        var up = All(page).OfType<ListView>().Single(l => l.CheckBoxes);
+                        up.Items.Add(new ListViewItem("Pilote Essai") { Tag = new DriverUpdate { Title = "Pilote Essai" } }).Checked = true;
+                        Button(page, "Installer la sélection").PerformClick();
+                        Until(() => answers.Texts.Count == 2);
+                        Assert.Equal("Erreur pendant l'installation :\nle point de restauration n'a pas pu être créé, aucun pilote n'a été installé.", answers.Texts[1]);
+                    }
                 }
             }
         }
