@@ -19,11 +19,11 @@ internal class SpeedResult
     // Date;Ping;Jitter;Down;Up;Isp;Server;Link  (';' as separator, '.' as decimal point)
     public string ToCsv()
     {
-        // Invariant culture keeps '.' as the decimal point, so a ',' from the local culture never
-        // appears in the numbers.
+        // Invariant culture keeps '.' as the decimal point and ':' as the time separator, so the
+        // local culture never changes what FromCsv reads back.
         var ci = System.Globalization.CultureInfo.InvariantCulture;
         return string.Join(";",
-            Date.ToString("yyyy-MM-dd HH:mm:ss"),
+            Date.ToString("yyyy-MM-dd HH:mm:ss", ci),
             Ping.ToString("0.0", ci), Jitter.ToString("0.0", ci),
             Down.ToString("0.0", ci), Up.ToString("0.0", ci),
             Clean(Isp), Clean(Server), Clean(Link));
@@ -77,9 +77,10 @@ internal class CountingContent : HttpContent
         while (written < size) {
             // Checked before each chunk so a cancel stops the upload between writes.
             ct.ThrowIfCancellationRequested();
-            // Writes at most 64 KiB per chunk; for size 150000 that is 65536, 65536 and 18928,
-            // with sent called three times.
-            int n = Math.Min(64 * 1024, size - written);
+            // Writes at most 64 KiB per chunk, and never past the end of the buffer; for size
+            // 150000 from a 1 MiB buffer that is 65536, 65536 and 18928, with sent called three
+            // times.
+            int n = Math.Min(Math.Min(64 * 1024, size - written), data.Length - written % data.Length);
             await stream.WriteAsync(data, written % data.Length, n, ct);
             written += n;
             sent(n);

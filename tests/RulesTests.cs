@@ -139,7 +139,8 @@ namespace OptiCare.Tests
         [Fact]
         public void SpeedResultsRatesAndLinksReadAsWritten()
         {
-            Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
+            // A culture whose time separator is '.' must not change the file.
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("fi-FI");
             var r = new SpeedResult { Date = new DateTime(2026, 12, 1, 20, 5, 9), Ping = 12.34, Jitter = 1.5, Down = 940.25, Up = 88, Isp = "Opérateur; SA", Server = "Paris", Link = "Wi-Fi\nbox" };
             var back = SpeedResult.FromCsv(r.ToCsv());
             Assert.Equal(r.Date, back.Date);
@@ -147,6 +148,13 @@ namespace OptiCare.Tests
             Assert.Equal(new[] { "Opérateur, SA", "Paris", "Wi-Fi box" }, new[] { back.Isp, back.Server, back.Link });
             Assert.Null(SpeedResult.FromCsv("Date;Ping;Gigue;Down;Up;FAI;Serveur;Lien"));
             Assert.Null(SpeedResult.FromCsv("2026-12-01 20:05:09;12"));
+
+            // The upload body is the buffer over and over, whatever their two lengths.
+            byte[] data = Enumerable.Range(0, 100000).Select(i => (byte)i).ToArray();
+            var body = new CountingContent(data, 150000, n => { }, CancellationToken.None).ReadAsByteArrayAsync().Result;
+            Assert.Equal(data.Concat(data.Take(50000)), body);
+
+            Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
 
             Assert.Equal("99.9 Mbit/s", NetEngine.Rate(99.94));
             Assert.Equal("100 Mbit/s", NetEngine.Rate(100));
