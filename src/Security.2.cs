@@ -396,8 +396,9 @@ namespace OptiCare
                 {
                     string bak = Path.Combine(Sys.DataDir, "reg_" + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss") + ".reg");
                     // The fix stops before writing anything if the key cannot be exported, so a
-                    // registry change is never made without a backup.
-                    if (Sys.RunHidden("reg.exe", @"export """ + (h == RegistryHive.LocalMachine ? @"HKLM\" : @"HKCU\") + key + @""" """ + bak + @""" /y") != 0) throw new Exception("sauvegarde impossible");
+                    // registry change is never made without a backup; /reg:64 exports the 64-bit
+                    // view that Base writes, from a 32-bit process too.
+                    if (Sys.RunHidden("reg.exe", @"export """ + (h == RegistryHive.LocalMachine ? @"HKLM\" : @"HKCU\") + key + @""" """ + bak + @""" /y /reg:64") != 0) throw new Exception("sauvegarde impossible");
                     try
                     {
                         using (RegistryKey w = Base(h).OpenSubKey(key, true))

@@ -41,7 +41,15 @@ namespace OptiCare
                 {
                     int ex = s.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
                     if (ex >= 0) p = s.Substring(0, ex + 4);
-                    else { int sp = s.IndexOf(' '); p = sp > 0 ? s.Substring(0, sp) : s; }
+                    else
+                    {
+                        // Folder names may hold spaces: as Windows does, the path ends at the first
+                        // space whose prefix names a file, or is the whole command when that names
+                        // one; else the first space ends it.
+                        int sp = s.IndexOf(' ');
+                        for (int n = sp; n > 0; n = s.IndexOf(' ', n + 1)) if (File.Exists(s.Substring(0, n))) { sp = n; break; }
+                        p = sp > 0 && !File.Exists(s) ? s.Substring(0, sp) : s;
+                    }
                 }
                 p = p.Trim();
                 // Only absolute paths of the form X:\ are kept; relative names, UNC paths and bare
@@ -68,9 +76,10 @@ namespace OptiCare
                 if (path.IndexOf("\\WindowsApps\\", StringComparison.OrdinalIgnoreCase) >= 0) return false;
                 // Éditions 64 bits : un processus 32 bits verrait tout system32 en manquant.
                 string alt = System.Text.RegularExpressions.Regex.Replace(path,
-                    @"\\system32\\", @"\SysWOW64\", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-                // Checks the same path under SysWOW64 as well, and finds the file if it exists in
-                // either place.
+                    @"\\system32\\", Environment.Is64BitProcess ? @"\SysWOW64\" : @"\Sysnative\", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                // Checks the same path under SysWOW64 as well (under Sysnative, the real system32,
+                // for a 32-bit process, whose system32 is SysWOW64), and finds the file if it
+                // exists in either place.
                 if (alt != path && (File.Exists(alt) || Directory.Exists(alt))) return false;
                 // Lecteur absent ou non fixe, ou dossier parent illisible : on ne conclut pas à l'absence.
                 string root = Path.GetPathRoot(path);
@@ -305,7 +314,9 @@ namespace OptiCare
                     // imports them in name order, so the zero padding keeps the order right up to
                     // 999 files.
                     string r = Path.Combine(backupDir, (++n).ToString("000") + ".reg");
-                    ok = Sys.RunHidden("reg.exe", "export " + Arg(fk) + " " + Arg(r) + " /y") == 0;
+                    // /reg:64 exports the 64-bit view that the deletion below writes, from a
+                    // 32-bit process too.
+                    ok = Sys.RunHidden("reg.exe", "export " + Arg(fk) + " " + Arg(r) + " /y /reg:64") == 0;
                     done[fk] = ok;
                 }
                 // Nothing is deleted without a successful backup; an item whose export failed is
@@ -342,7 +353,7 @@ namespace OptiCare
             // made.
             foreach (var f in Directory.GetFiles(dir, "*.reg").OrderBy(x => x))
             {
-                if (Sys.RunHidden("reg.exe", "import \"" + f + "\"") == 0) n++; else failed++;
+                if (Sys.RunHidden("reg.exe", "import \"" + f + "\" /reg:64") == 0) n++; else failed++;
             }
             return n;
         }
