@@ -251,7 +251,7 @@ namespace OptiCare
                 catch { }   // locked – the app is using it; skip
             }
             // Empty folders are pruned only for aged, recursive categories, with the same cutoff
-            // so recently used folders stay.
+            // so recently created folders stay.
             if (c.MinAgeHours > 0 && c.Recursive)
             {
                 foreach (string raw in c.Paths)
@@ -270,9 +270,10 @@ namespace OptiCare
                 foreach (string d in Directory.GetDirectories(dir))
                     if ((File.GetAttributes(d) & FileAttributes.ReparsePoint) == 0)
                         RemoveEmptyDirs(d, false, cutoff);
-                // never remove the root folder itself
+                // never remove the root folder itself; its creation time is judged, since the
+                // deletions just made have set its write time to now
                 if (!isRoot && Directory.GetFileSystemEntries(dir).Length == 0
-                    && Directory.GetLastWriteTime(dir) < cutoff)
+                    && Directory.GetCreationTime(dir) < cutoff)
                     Directory.Delete(dir);
             }
             catch { }

@@ -108,15 +108,17 @@ namespace OptiCare
             // is drawn, since round caps would still leave a dot.
             if (val > 0)
             using (Pen p = new Pen(RingColor, th)) { p.StartCap = p.EndCap = System.Drawing.Drawing2D.LineCap.Round; g.DrawArc(p, r, -90, 360f * val / 100f); }
-            StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
-            // Fonts are sized in pixels from the control size, so the text scales with the ring.
-            // Center is raised by 5% of the size and Sub is lowered by 16%.
-            using (Font big = new Font("Segoe UI Semibold", size * 0.2f, GraphicsUnit.Pixel))
-            using (SolidBrush b1 = new SolidBrush(ForeColor))
-                g.DrawString(Center, big, b1, new RectangleF(0, -size * 0.05f, Width, Height), sf);
-            using (Font small = new Font("Segoe UI", size * 0.075f, GraphicsUnit.Pixel))
-            using (SolidBrush b2 = new SolidBrush(Theme.Muted))
-                g.DrawString(Sub, small, b2, new RectangleF(0, size * 0.16f, Width, Height), sf);
+            using (StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
+            {
+                // Fonts are sized in pixels from the control size, so the text scales with the ring.
+                // Center is raised by 5% of the size and Sub is lowered by 16%.
+                using (Font big = new Font("Segoe UI Semibold", size * 0.2f, GraphicsUnit.Pixel))
+                using (SolidBrush b1 = new SolidBrush(ForeColor))
+                    g.DrawString(Center, big, b1, new RectangleF(0, -size * 0.05f, Width, Height), sf);
+                using (Font small = new Font("Segoe UI", size * 0.075f, GraphicsUnit.Pixel))
+                using (SolidBrush b2 = new SolidBrush(Theme.Muted))
+                    g.DrawString(Sub, small, b2, new RectangleF(0, size * 0.16f, Width, Height), sf);
+            }
         }
     }
 

@@ -44,7 +44,7 @@ class RegistryPage : Page
             int fixedN = await FixAsync();
             Ui.Info(this, $"{fixedN} entrée(s) corrigée(s).");
         };
-        bRestore.Click += (_, _) => new RestoreForm().ShowDialog(this);
+        bRestore.Click += (_, _) => { using (var f = new RestoreForm()) f.ShowDialog(this); };
     }
 
     public async Task<int> ScanAsync()

@@ -61,40 +61,45 @@ namespace OptiCare
                     if (root == null) return;
                     foreach (string sub in root.GetSubKeyNames())
                     {
-                        using (var k = root.OpenSubKey(sub))
+                        // One unreadable entry or malformed value leaves out that program alone.
+                        try
                         {
-                            if (k == null) continue;
-                            string name = k.GetValue("DisplayName") as string;
-                            string un = k.GetValue("UninstallString") as string;
-                            // Entries without a display name or an uninstall command cannot be
-                            // shown or run, so they are skipped.
-                            if (string.IsNullOrWhiteSpace(name) || string.IsNullOrWhiteSpace(un)) continue;
-                            // Le même exclu que Windows lui-même
-                            if (Convert.ToInt32(k.GetValue("SystemComponent", 0)) == 1) continue;
-                            // An entry with ParentKeyName belongs to another product and is not
-                            // listed on its own; update and hotfix release types are skipped for
-                            // the same reason.
-                            if (k.GetValue("ParentKeyName") != null) continue;
-                            string rt = k.GetValue("ReleaseType") as string ?? "";
-                            if (rt.IndexOf("Update", StringComparison.OrdinalIgnoreCase) >= 0) continue;
-                            if (rt.IndexOf("Hotfix", StringComparison.OrdinalIgnoreCase) >= 0) continue;
-
-                            var a = new InstalledApp
+                            using (var k = root.OpenSubKey(sub))
                             {
-                                Name = name.Trim(),
-                                Publisher = (k.GetValue("Publisher") as string ?? "").Trim(),
-                                Version = k.GetValue("DisplayVersion") as string ?? "",
-                                Location = (k.GetValue("InstallLocation") as string ?? "").Trim().Trim('"'),
-                                Uninstall = un.Trim(),
-                                InstallDate = k.GetValue("InstallDate") as string ?? "",
-                                Hive = h,
-                                KeyPath = path + "\\" + sub
-                            };
-                            // EstimatedSize is read as kilobytes; a value of an unexpected type
-                            // leaves SizeKb at zero rather than dropping the entry.
-                            try { a.SizeKb = Convert.ToInt64(k.GetValue("EstimatedSize", 0)); } catch { }
-                            L.Add(a);
+                                if (k == null) continue;
+                                string name = k.GetValue("DisplayName") as string;
+                                string un = k.GetValue("UninstallString") as string;
+                                // Entries without a display name or an uninstall command cannot be
+                                // shown or run, so they are skipped.
+                                if (string.IsNullOrWhiteSpace(name) || string.IsNullOrWhiteSpace(un)) continue;
+                                // Le même exclu que Windows lui-même
+                                if (Convert.ToInt32(k.GetValue("SystemComponent", 0)) == 1) continue;
+                                // An entry with ParentKeyName belongs to another product and is not
+                                // listed on its own; update and hotfix release types are skipped for
+                                // the same reason.
+                                if (k.GetValue("ParentKeyName") != null) continue;
+                                string rt = k.GetValue("ReleaseType") as string ?? "";
+                                if (rt.IndexOf("Update", StringComparison.OrdinalIgnoreCase) >= 0) continue;
+                                if (rt.IndexOf("Hotfix", StringComparison.OrdinalIgnoreCase) >= 0) continue;
+
+                                var a = new InstalledApp
+                                {
+                                    Name = name.Trim(),
+                                    Publisher = (k.GetValue("Publisher") as string ?? "").Trim(),
+                                    Version = k.GetValue("DisplayVersion") as string ?? "",
+                                    Location = (k.GetValue("InstallLocation") as string ?? "").Trim().Trim('"'),
+                                    Uninstall = un.Trim(),
+                                    InstallDate = k.GetValue("InstallDate") as string ?? "",
+                                    Hive = h,
+                                    KeyPath = path + "\\" + sub
+                                };
+                                // EstimatedSize is read as kilobytes; a value of an unexpected type
+                                // leaves SizeKb at zero rather than dropping the entry.
+                                try { a.SizeKb = Convert.ToInt64(k.GetValue("EstimatedSize", 0)); } catch { }
+                                L.Add(a);
+                            }
                         }
+                        catch { }
                     }
                 }
             }
@@ -130,8 +135,9 @@ namespace OptiCare
             else if (t.StartsWith("\""))
             {
                 // Quoted form: the executable is between the first two quotes and the rest is
-                // arguments. A missing closing quote makes e negative and Substring throws.
+                // arguments. A missing closing quote returns null, as a start that fails does.
                 int e = t.IndexOf('"', 1);
+                if (e < 0) return null;
                 exe = t.Substring(1, e - 1);
                 args = t.Substring(e + 1).Trim();
             }

@@ -353,9 +353,8 @@ namespace OptiCare
                     Detail = (enable ? "Proxy : " + server : "") + (pac.Length > 0 ? " Script PAC : " + pac : "") + (local ? " — un proxy local peut intercepter votre navigation" : " — normal seulement en entreprise"),
                     ActionText = "Désactiver le proxy (sauvegarde faite)",
                     Fix = () => { string bak = Path.Combine(Sys.DataDir, "proxy_" + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss") + ".reg");
-                        // The exit code of the export is not checked here, unlike in
-                        // RegValueThreat, so the value is changed even when no backup was written.
-                        Sys.RunHidden("reg.exe", @"export ""HKCU\Software\Microsoft\Windows\CurrentVersion\Internet Settings"" """ + bak + @""" /y");
+                        // As in RegValueThreat, nothing is changed when the export fails.
+                        if (Sys.RunHidden("reg.exe", @"export ""HKCU\Software\Microsoft\Windows\CurrentVersion\Internet Settings"" """ + bak + @""" /y") != 0) throw new Exception("sauvegarde impossible");
                         using (RegistryKey w = Base(RegistryHive.CurrentUser).OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Internet Settings", true))
                         { w.SetValue("ProxyEnable", 0, RegistryValueKind.DWord); w.DeleteValue("AutoConfigURL", false); }
                         return "Proxy désactivé — sauvegarde : " + bak; } });
