@@ -146,28 +146,33 @@ namespace OptiCare
                 {
                     if (k == null) return;
                     foreach (var sub in k.GetSubKeyNames())
-                        using (var sk = k.OpenSubKey(sub))
+                        // One unreadable entry is passed over alone, not with the rest of its branch.
+                        try
                         {
-                            if (sk == null) continue;
-                            string name = sk.GetValue("DisplayName") as string;
-                            string cmd = sk.GetValue("UninstallString") as string;
-                            if (string.IsNullOrEmpty(name) || string.IsNullOrEmpty(cmd)) continue;
-                            // Any command that mentions msiexec is skipped, even when it is not
-                            // the program being run.
-                            if (cmd.IndexOf("msiexec", StringComparison.OrdinalIgnoreCase) >= 0) continue;
-                            string t = RegEngine.TargetOf(cmd);
-                            if (!RegEngine.Missing(t)) continue;
-                            string loc = sk.GetValue("InstallLocation") as string;
-                            if (!string.IsNullOrWhiteSpace(loc))
+                            using (var sk = k.OpenSubKey(sub))
                             {
-                                // The entry is kept if its install folder still exists, or if that
-                                // folder cannot be checked.
-                                try { if (Directory.Exists(Environment.ExpandEnvironmentVariables(loc.Trim().Trim('"')))) continue; }
-                                catch { continue; }
+                                if (sk == null) continue;
+                                string name = sk.GetValue("DisplayName") as string;
+                                string cmd = sk.GetValue("UninstallString") as string;
+                                if (string.IsNullOrEmpty(name) || string.IsNullOrEmpty(cmd)) continue;
+                                // Any command that mentions msiexec is skipped, even when it is not
+                                // the program being run.
+                                if (cmd.IndexOf("msiexec", StringComparison.OrdinalIgnoreCase) >= 0) continue;
+                                string t = RegEngine.TargetOf(cmd);
+                                if (!RegEngine.Missing(t)) continue;
+                                string loc = sk.GetValue("InstallLocation") as string;
+                                if (!string.IsNullOrWhiteSpace(loc))
+                                {
+                                    // The entry is kept if its install folder still exists, or if that
+                                    // folder cannot be checked.
+                                    try { if (Directory.Exists(Environment.ExpandEnvironmentVariables(loc.Trim().Trim('"')))) continue; }
+                                    catch { continue; }
+                                }
+                                L.Add(new RegIssue { Category = "Programme désinstallé", Hive = h,
+                                    Key = path + "\\" + sub, DeleteKey = true, Detail = name + " — désinstalleur introuvable" });
                             }
-                            L.Add(new RegIssue { Category = "Programme désinstallé", Hive = h,
-                                Key = path + "\\" + sub, DeleteKey = true, Detail = name + " — désinstalleur introuvable" });
                         }
+                        catch { }
                 }
             }
             catch { }
