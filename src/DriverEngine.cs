@@ -142,4 +142,19 @@ namespace OptiCare
             catch { return false; }
         }
     }
+
+    internal class DriverInfo
+    {
+        public string Device, Maker, Version, Class, Inf;
+        public DateTime Date;
+        public int Problem;
+    }
+
+    internal class DriverUpdate
+    {
+        public string Title, Model, Maker, Class;
+        public DateTime Date;
+        public long Size;
+        public object Com;
+    }
 }
