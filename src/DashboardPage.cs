@@ -55,21 +55,21 @@ namespace OptiCare
             tl.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 190));
             tl.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
 
-            ulong ram; ulong rrem; int usage;
-            Sys.Memory(out ram, out rrem, out usage);
-            DriveInfo c2 = new DriveInfo(Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar));
+            ulong ram; ulong avail; int usage;
+            Sys.Memory(out ram, out avail, out usage);
+            DriveInfo sysDrive = new DriveInfo(Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar));
             var rows = new System.Collections.Generic.List<string[]>
             {
                 new[]{"Ordinateur", Environment.MachineName + "  (" + Environment.UserName + ")"},
                 new[]{"Système", Sys.OsName()},
                 new[]{"Processeur", Sys.CpuName()},
                 new[]{"Mémoire vive", Ui.Size((long)ram)},
-                new[]{"Disque système", c2.Name + " — " + Ui.Size(c2.AvailableFreeSpace) + " libres sur " + Ui.Size(c2.TotalSize)},
+                new[]{"Disque système", sysDrive.Name + " — " + Ui.Size(sysDrive.AvailableFreeSpace) + " libres sur " + Ui.Size(sysDrive.TotalSize)},
                 new[]{"Allumé depuis", ""},
                 new[]{"Droits", Sys.IsAdmin ? "Administrateur" : "Standard (certaines corrections seront ignorées)"}
             };
-            var hAide = Ui.Lbl("Informations système", 11, true, Theme.Text);
-            tl.Controls.Add(hAide, 0, 0); tl.SetColumnSpan(hAide, 2); hAide.Margin = new Padding(0, 0, 0, 10);
+            var infoTitle = Ui.Lbl("Informations système", 11, true, Theme.Text);
+            tl.Controls.Add(infoTitle, 0, 0); tl.SetColumnSpan(infoTitle, 2); infoTitle.Margin = new Padding(0, 0, 0, 10);
             Label up = null;
             for (int i = 0; i < rows.Count; i++)
             {
@@ -121,8 +121,8 @@ namespace OptiCare
             // current state and not an earlier load.
             M.Startup.Reload();
             int startN = M.Startup.EnabledCount;
-            ulong ram, frr; int usage;
-            Sys.Memory(out ram, out frr, out usage);
+            ulong ram, avail; int usage;
+            Sys.Memory(out ram, out avail, out usage);
 
             int sc = 100;
             // The divisor is 100 MiB, because * binds tighter than <<, so it is (100L * 1) << 20.
@@ -147,7 +147,7 @@ namespace OptiCare
             statVal[2].Text = startN.ToString();
             statSub[2].Text = "activés (" + M.Startup.TotalCount + " au total)";
             statVal[3].Text = usage + " %";
-            statSub[3].Text = Ui.Size((long)frr) + " disponibles";
+            statSub[3].Text = Ui.Size((long)avail) + " disponibles";
             // As on the score line, this parses as (500 * 1) << 20, a 500 MiB threshold. That is
             // 524,288,000, which still fits in an int.
             statVal[0].ForeColor = junk > 500 * 1 << 20 ? Theme.Warn : Theme.Text;

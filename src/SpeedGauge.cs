@@ -99,12 +99,12 @@ namespace OptiCare {
                 using (var bf = new Font("Segoe UI Semibold", size * 0.15f, GraphicsUnit.Pixel))
                 using (var bb = new SolidBrush(Theme.Text))
                     g.DrawString(big, bf, bb, new RectangleF(0, cy - size * 0.1f, Width, size * 0.2f), sf);
-                using (var sf2 = new Font("Segoe UI", size * 0.05f, GraphicsUnit.Pixel))
+                using (var smallFont = new Font("Segoe UI", size * 0.05f, GraphicsUnit.Pixel))
                 using (var mb = new SolidBrush(Theme.Muted)) {
                     // The unit is hidden whenever replacement text is shown.
-                    if (BigText == null) g.DrawString(Unit, sf2, mb, new RectangleF(0, cy + size * 0.07f, Width, size * 0.08f), sf);
+                    if (BigText == null) g.DrawString(Unit, smallFont, mb, new RectangleF(0, cy + size * 0.07f, Width, size * 0.08f), sf);
                     using (var pb = new SolidBrush(ArcColor))
-                        g.DrawString(Phase, sf2, pb, new RectangleF(0, cy - size * 0.2f, Width, size * 0.08f), sf);
+                        g.DrawString(Phase, smallFont, pb, new RectangleF(0, cy - size * 0.2f, Width, size * 0.08f), sf);
                 }
             }
         }

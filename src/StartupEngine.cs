@@ -15,7 +15,7 @@ namespace OptiCare
 
     internal static class StartupEngine
     {
-        private const string AP = @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\";
+        private const string ApprovedRoot = @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\";
         private static RegistryKey Base(RegistryHive h) { return RegistryKey.OpenBaseKey(h, RegistryView.Registry64); }
 
         public static List<StartupItem> List()
@@ -97,7 +97,7 @@ namespace OptiCare
         {
             try
             {
-                using (var k = Base(it.Hive).OpenSubKey(AP + it.ApprovedSub))
+                using (var k = Base(it.Hive).OpenSubKey(ApprovedRoot + it.ApprovedSub))
                 {
                     if (k == null) return true;
                     var v = k.GetValue(it.ApprovedName) as byte[];
@@ -120,7 +120,7 @@ namespace OptiCare
             if (!enable) BitConverter.GetBytes(DateTime.Now.ToFileTime()).CopyTo(data, 4);
             // CreateSubKey also creates the approval key when it is missing, and a registry
             // failure here reaches the caller without being caught.
-            using (var k = Base(it.Hive).CreateSubKey(AP + it.ApprovedSub))
+            using (var k = Base(it.Hive).CreateSubKey(ApprovedRoot + it.ApprovedSub))
                 k.SetValue(it.ApprovedName, data, RegistryValueKind.Binary);
             it.Enabled = enable;
         }

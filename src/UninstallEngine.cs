@@ -309,7 +309,7 @@ namespace OptiCare
             string pub = CleanPublisher(a.Publisher);
             // Publisher folders and keys are only considered when the cleaned publisher is at
             // least three valid file-name characters and not generic.
-            bool onlyPublisher = pub.Length >= 3 && !Generic.Contains(pub)
+            bool publisherUsable = pub.Length >= 3 && !Generic.Contains(pub)
                                  && pub.IndexOfAny(System.IO.Path.GetInvalidFileNameChars()) < 0;
             var nameSet = new HashSet<string>(names, StringComparer.OrdinalIgnoreCase);
 
@@ -355,7 +355,7 @@ namespace OptiCare
 
             // Le dossier commun de l'éditeur (« Common Files\Notepad++ ») : vidé à
             // son tour, il se supprime avec ce que le logiciel n'a pas pu emporter.
-            if (onlyPublisher)
+            if (publisherUsable)
                 foreach (string r in roots)
                 {
                     string pubDir = System.IO.Path.Combine(r, pub);
@@ -394,7 +394,7 @@ namespace OptiCare
                 found.Add(new Leftover { Kind = "Dossier", Path = f, Size = DirSize(f) });
 
             // Raccourcis du menu Démarrer, du bureau et de la barre des tâches
-            string loc2 = a.Location.Length > 3 && !LocationIsPublisher(a) ? Norm(Environment.ExpandEnvironmentVariables(a.Location)) : null;
+            string installDir = a.Location.Length > 3 && !LocationIsPublisher(a) ? Norm(Environment.ExpandEnvironmentVariables(a.Location)) : null;
             foreach (string lnk in new[]
             {
                 Environment.GetFolderPath(Environment.SpecialFolder.Programs),
@@ -416,7 +416,7 @@ namespace OptiCare
                         // A shortcut is ours if it points into the install location, or if its
                         // target no longer exists and the path contains one of our names as a
                         // whole folder.
-                        bool ours = (loc2 != null && target.StartsWith(loc2 + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                        bool ours = (installDir != null && target.StartsWith(installDir + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                                     || (!File.Exists(target) && names.Any(n => target.IndexOf(System.IO.Path.DirectorySeparatorChar + n + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) >= 0));
                         if (ours) found.Add(new Leftover { Kind = "Raccourci", Path = s });
                     }
@@ -436,7 +436,7 @@ namespace OptiCare
             {
                 foreach (string n in names)
                     targets.Add(new KeyValuePair<RegistryHive, string>(hp.Key, hp.Value + "\\" + n));
-                if (onlyPublisher)
+                if (publisherUsable)
                 {
                     string key = hp.Value + "\\" + pub;
                     bool own = false;
