@@ -24,9 +24,11 @@ namespace OptiCare.Tests
                 var hist = All(page).OfType<ListView>().First(l => l.Columns.Count == 7);
                 Assert.Equal(before + 1, hist.Items.Count);
                 Assert.StartsWith("Test de débit : ↓ ", Status(f));
-                // A last sample posted as the download ended must not replace its result in the tile.
+                // A last sample posted as the download ended must not replace its result in the tile
+                // (the status line shows that result unrounded, unlike the history's CSV).
+                string down = Status(f).Split('↓')[1].Split('·')[0].Trim();
                 Pump(System.Threading.Tasks.Task.Delay(500));
-                Assert.Contains(All(page).OfType<Label>(), l => l.Text == NetEngine.Rate(all[0].Down));
+                Assert.Contains(All(page).OfType<Label>(), l => l.Text == down);
             }
         }
 
