@@ -97,11 +97,11 @@ namespace OptiCare {
                 Item = file, Detail = name, FilePath = File.Exists(file) ? file : null, ActionText = "Désinfecter / quarantaine par " + Name };
             // Copies are captured so the fix closure does not depend on later changes to this
             // engine's fields.
-            string exe = Exe; bool kav = Kaspersky; string eng = Name; string snap = file;
-            t.Fix = () => { string a = kav ? "SCAN \"" + Clean(snap) + "\" /i2" : "-Scan -ScanType 3 -File \"" + Clean(snap) + "\"";
+            string exe = Exe; bool kav = Kaspersky; string eng = Name;
+            t.Fix = () => { string a = kav ? "SCAN \"" + Clean(file) + "\" /i2" : "-Scan -ScanType 3 -File \"" + Clean(file) + "\"";
                 // Success is judged only by the file no longer existing; a file still present
                 // throws.
-                Sys.RunHidden(exe, a); if (File.Exists(snap)) throw new Exception(eng + " n'a pas pu traiter le fichier (droits admin ou fichier en cours d'utilisation)."); return "Traité par " + eng; };
+                Sys.RunHidden(exe, a); if (File.Exists(file)) throw new Exception(eng + " n'a pas pu traiter le fichier (droits admin ou fichier en cours d'utilisation)."); return "Traité par " + eng; };
             return t;
         }
     }

@@ -83,10 +83,8 @@ namespace OptiCare
                 if (rows[i][0] == "Allumé depuis") up = v;
             }
             info.Controls.Add(tl);
-            var up2 = up;
-            // The tick reads the uptime label through up2, the local set in the loop once the rows
-            // are built, and the display shows minutes only.
-            Action tick = () => { var t = Sys.Uptime; up2.Text = $"{t.Days} j {t.Hours} h {t.Minutes:00} min"; };
+            // The tick writes the uptime label found in the loop, and the display shows minutes only.
+            Action tick = () => { var t = Sys.Uptime; up.Text = $"{t.Days} j {t.Hours} h {t.Minutes:00} min"; };
             tick();
             // Since the display only shows minutes, a 30 s refresh is enough to keep it at most
             // about half a minute behind.

@@ -184,10 +184,10 @@ namespace OptiCare
             SetBusy(true);
             // Progress built here captures the UI context, so reports from the worker thread reach
             // SetStatus on the UI thread.
-            var prog = new Progress<string>(M.SetStatus);
+            IProgress<string> prog = new Progress<string>(M.SetStatus);
             try
             {
-                ((IProgress<string>)prog).Report("Création d'un point de restauration…");
+                prog.Report("Création d'un point de restauration…");
                 // The restore point is created before any install; if it fails, the catch shows
                 // the error and nothing is installed.
                 if (!await Task.Run(() => DriverEngine.CreateRestorePoint()))

@@ -357,8 +357,7 @@ namespace OptiCare
                     using (var ssl = new SslStream(c.GetStream(), false, (s, cert, ch, e) => true)) {
                         ssl.AuthenticateAsClient(host);
                         // Only the issuer's CN is kept; without one the result is "".
-                        var issuer = ssl.RemoteCertificate == null ? "" : Regex.Match(ssl.RemoteCertificate.Issuer, @"CN=([^,]+)").Groups[1].Value;
-                        return issuer;
+                        return ssl.RemoteCertificate == null ? "" : Regex.Match(ssl.RemoteCertificate.Issuer, @"CN=([^,]+)").Groups[1].Value;
                     }
                 }
             } catch { return ""; }

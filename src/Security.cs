@@ -180,9 +180,8 @@ namespace OptiCare
             {
                 Threat t = Evaluate(it.Command, it.Target, "Démarrage suspect", it.Name + " (" + it.Location + ")");
                 if (t == null) continue;
-                StartupItem item = it; t.ActionText = "Désactiver au démarrage";
-                // item is a per-loop copy, so each closure disables its own startup entry.
-                t.Fix = () => { StartupEngine.SetEnabled(item, false); return "Désactivé au démarrage (réversible dans l'onglet Démarrage)"; };
+                t.ActionText = "Désactiver au démarrage";
+                t.Fix = () => { StartupEngine.SetEnabled(it, false); return "Désactivé au démarrage (réversible dans l'onglet Démarrage)"; };
                 L.Add(t);
             }
         }
@@ -241,9 +240,9 @@ namespace OptiCare
                 if (t == null && Regex.IsMatch(action, @"\s/rpop\b|promo|sale\b", RegexOptions.IgnoreCase))
                     t = new Threat { Level = 1, Kind = "Tâche publicitaire", Item = name, Detail = "Affiche des fenêtres promotionnelles : " + Short(action), FilePath = target };
                 if (t == null) continue;
-                string tn = name; t.ActionText = "Désactiver la tâche";
+                t.ActionText = "Désactiver la tâche";
                 // A non-zero exit from schtasks is reported as missing admin rights.
-                t.Fix = () => { if (Sys.RunHidden("schtasks.exe", "/Change /TN \"" + tn + "\" /DISABLE") != 0) throw new Exception("droits administrateur requis"); return "Tâche désactivée (réactivable dans le Planificateur de tâches)"; };
+                t.Fix = () => { if (Sys.RunHidden("schtasks.exe", "/Change /TN \"" + name + "\" /DISABLE") != 0) throw new Exception("droits administrateur requis"); return "Tâche désactivée (réactivable dans le Planificateur de tâches)"; };
                 L.Add(t);
             }
         }
@@ -440,10 +439,9 @@ namespace OptiCare
                     // AppInit DLLs are flagged only when both a DLL list exists and loading is
                     // switched on; the fix turns loading off and leaves the list in place.
                     if (dll.Length == 0 || Convert.ToInt32(k.GetValue("LoadAppInit_DLLs", 0)) != 1) continue;
-                    string kk = key;
                     L.Add(new Threat { Level = 2, Kind = "DLL injectée dans tous les programmes", Item = "AppInit_DLLs", Detail = dll,
                         ActionText = "Désactiver le chargement (admin)",
-                        Fix = () => { try { using (RegistryKey w = Base(RegistryHive.LocalMachine).OpenSubKey(kk, true)) w.SetValue("LoadAppInit_DLLs", 0, RegistryValueKind.DWord); }
+                        Fix = () => { try { using (RegistryKey w = Base(RegistryHive.LocalMachine).OpenSubKey(key, true)) w.SetValue("LoadAppInit_DLLs", 0, RegistryValueKind.DWord); }
                             catch { throw new Exception("droits administrateur requis"); } return "Chargement désactivé"; } });
                 }
         }
@@ -475,17 +473,15 @@ namespace OptiCare
                                     Detail = $"{where}\\{br[1]} — {k.ValueCount + k.SubKeyCount} réglage(s) imposé(s), sans détournement de page d'accueil ni d'extensions" });
                             continue;
                         }
-                        // The hive and key are copied into locals so that each Fix closure keeps
-                        // its own browser and hive, not the last values of the loops.
-                        var hive = h; string key = br[1];
+                        string key = br[1];
                         var det = new List<string>();
                         foreach (string v in vals) det.Add(v + " = " + k.GetValue(v));
                         foreach (string s in subs) using (RegistryKey sk = k.OpenSubKey(s)) det.Add(s + " : " + string.Join(", ", sk.GetValueNames().Select(n => Convert.ToString(sk.GetValue(n)))));
                         L.Add(new Threat { Level = 2, Kind = "Navigateur détourné", Item = br[0] + " (" + where + ")",
                             Detail = "Page d'accueil, recherche ou extensions imposées par stratégie : " + Short(string.Join(" ; ", det)),
                             ActionText = "Supprimer ces réglages imposés (sauvegarde faite)",
-                            Fix = () => { var issues = vals.Select(v => new RegIssue { Hive = hive, Key = key, Value = v })
-                                .Concat(subs.Select(s => new RegIssue { Hive = hive, Key = key + "\\" + s, DeleteKey = true })).ToList();
+                            Fix = () => { var issues = vals.Select(v => new RegIssue { Hive = h, Key = key, Value = v })
+                                .Concat(subs.Select(s => new RegIssue { Hive = h, Key = key + "\\" + s, DeleteKey = true })).ToList();
                                 // Zero entries removed is taken as a rights failure, which assumes
                                 // RegEngine.Fix removes nothing when the policy keys are not
                                 // writable.
@@ -508,7 +504,6 @@ namespace OptiCare
                 L.Add(new Threat { Level = 2, Kind = "Antivirus pas à jour", Item = a.Name, Detail = "Les bases de signatures ne sont pas à jour." });
             foreach (AvProduct a in av.Where(a => a.Stale))
             {
-                AvProduct av_ = a;
                 L.Add(new Threat { Level = 1, Kind = "Antivirus fantôme", Item = a.Name, Detail = "Encore déclaré au Centre de sécurité alors que son programme n'existe plus : " + a.Path,
                     ActionText = "Retirer la déclaration (admin)",
                     Fix = () => { if (!Sys.IsAdmin) throw new Exception("droits administrateur requis");
@@ -516,7 +511,7 @@ namespace OptiCare
                         // deleted, so duplicate registrations of the same product go together.
                         using (var s = new ManagementObjectSearcher(@"root\SecurityCenter2", "SELECT * FROM AntiVirusProduct"))
                             foreach (ManagementObject o in s.Get())
-                                if (string.Equals(o["pathToSignedReportingExe"] as string, av_.Path, StringComparison.OrdinalIgnoreCase)) o.Delete();
+                                if (string.Equals(o["pathToSignedReportingExe"] as string, a.Path, StringComparison.OrdinalIgnoreCase)) o.Delete();
                         return "Déclaration retirée"; } });
             }
             var fw = Products("FirewallProduct").Where(f => f.Enabled && !f.Stale).ToList();

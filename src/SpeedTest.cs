@@ -120,7 +120,7 @@ namespace OptiCare
             var stopAt = TimeSpan.FromSeconds(seconds);
             // Every worker reports its byte count through add; it returns false once the time
             // limit passes or ct is cancelled, which tells the worker to stop reading or sending.
-            var add = (Func<int, bool>)(n => { Interlocked.Add(ref total, n); return sw.Elapsed < stopAt && !ct.IsCancellationRequested; });
+            Func<int, bool> add = n => { Interlocked.Add(ref total, n); return sw.Elapsed < stopAt && !ct.IsCancellationRequested; };
             var workers = Enumerable.Range(0, streams).Select(i => Task.Run(async () =>
             {
                 while (sw.Elapsed < stopAt && !ct.IsCancellationRequested)
