@@ -1,11 +1,7 @@
 using System;
 using System.IO;
-using System.Management;
-using System.Net;
 using System.Net.Http;
-using System.Runtime;
 using System.Threading;
-using System.Windows.Forms;
 
 namespace OptiCare
 {
