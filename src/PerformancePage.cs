@@ -39,10 +39,10 @@ namespace OptiCare
             bar.Padding = new Padding(0, 14, 0, 12);
             bar.Height = 64;
             var bRam = new FlatBtn("Libérer la mémoire", Theme.Accent) { Width = 200 };
-            var bkill = new FlatBtn("Terminer le processus", Theme.Bad) { Width = 210 };
+            var bKill = new FlatBtn("Terminer le processus", Theme.Bad) { Width = 210 };
             var info = Ui.Lbl("Processus classés par mémoire utilisée", 10, false, Theme.Muted);
             info.Margin = new Padding(8, 10, 0, 0);
-            bar.Controls.AddRange(new Control[] { bRam, bkill, info });
+            bar.Controls.AddRange(new Control[] { bRam, bKill, info });
 
             lv = Ui.List(false, "Processus", 260, "PID", 80, "Mémoire", 110, "Fenêtre", 400);
 
@@ -58,7 +58,7 @@ namespace OptiCare
                 M.SetStatus(Ui.Size(freed) + " de mémoire vive libérés.");
                 RefreshProcesses();
             };
-            bkill.Click += (s, e) =>
+            bKill.Click += (s, e) =>
             {
                 if (lv.SelectedItems.Count == 0) return;
                 var it = lv.SelectedItems[0];
